@@ -1,8 +1,8 @@
 using System;
 using System.Reflection;
-using BH.SELRODEX.Smartcard.IDCardManager;
-using BH.SELRODEX.Smartcard.IDCardManager.COM;
-using BH.SELRODEX.Smartcard.Data;
+using GALBENO.SELRODEX.Smartcard.IDCardManager;
+using GALBENO.SELRODEX.Smartcard.IDCardManager.COM;
+using GALBENO.SELRODEX.Smartcard.Data;
 
 namespace SDKSample
 {

@@ -37,7 +37,7 @@ namespace VirtualCard
             }
             Load(args[0]);
             int port = args.Length > 1 ? int.Parse(args[1]) : 35963;
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            using (TcpClient client = new TcpClient("127.0.0.1", port) { NoDelay = true })
             {
                 NetworkStream stream = client.GetStream();
                 Console.WriteLine("Card inserted (vpcd port {0})", port);
@@ -51,8 +51,9 @@ namespace VirtualCard
                     byte[] answer = message.Length == 1 ? (message[0] == 4 ? Atr : null) : Process(message);
                     if (answer != null)
                     {
-                        stream.Write(new[] { (byte)(answer.Length >> 8), (byte)answer.Length }, 0, 2);
-                        stream.Write(answer, 0, answer.Length);
+                        // One write, so that vpcd reads the length and the payload together.
+                        byte[] reply = new[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray();
+                        stream.Write(reply, 0, reply.Length);
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using GALBENO.GOV.SELRODEX.Smartcard.SDK.PCSCLib;
 using Xunit;
@@ -18,15 +19,14 @@ namespace SmartcardTests
         public static string Dir => AppDomain.CurrentDomain.BaseDirectory;
         public static string File(string name) => Path.Combine(Dir, "cards", name);
 
-        private readonly Process process;
+        private readonly RunningProgram program;
         private readonly int reader;
 
-        public InsertedCard(string cardFile = "card1.txt", int reader = 0, bool wait = true)
+        public InsertedCard(string cardFile = "card1.txt", int reader = 0)
         {
             this.reader = reader;
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, "VirtualCard.exe")}\" \"{File(cardFile)}\" {35963 + reader}") { UseShellExecute = false, RedirectStandardOutput = true });
-            if (wait)
-                Wait(reader, SCRState.Present);
+            program = new RunningProgram("mono", $"VirtualCard.exe \"{File(cardFile)}\" {35963 + reader}");
+            Wait(reader, SCRState.Present);
         }
 
         public static SCardReaderState Wait(int reader, SCRState state)
@@ -47,9 +47,48 @@ namespace SmartcardTests
 
         public void Dispose()
         {
-            process.Kill();
-            process.WaitForExit();
+            program.Dispose();
             Wait(reader, SCRState.Empty);
+        }
+    }
+
+    /// <summary>
+    /// A program started from the test's folder, its output gathered.
+    /// </summary>
+    sealed class RunningProgram : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+
+        public RunningProgram(string file, string arguments, string workingDirectory = null, string environment = null)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory ?? InsertedCard.Dir };
+            if (environment != null)
+                start.EnvironmentVariables[environment.Split('=')[0]] = environment.Split('=')[1];
+            process = new Process { StartInfo = start };
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void WaitFor(string text)
+        {
+            for (int i = 0; !Output.Contains(text); i++)
+            {
+                Assert.True(i < 200, $"no \"{text}\" in:\n{Output}");
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
         }
     }
 }
