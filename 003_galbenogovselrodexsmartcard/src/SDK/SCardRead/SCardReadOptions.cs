@@ -35,12 +35,8 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
 
         public string ReaderName { get; set; }
 
-        /// <summary>
-        /// DefaultValue is only metadata for serializers and designers; it never initialises the
-        /// property, so a new instance holds null here until something assigns it.
-        /// </summary>
         [DefaultValue("JSON")]
-        public string OutputFormat { get; set; }
+        public string OutputFormat { get; set; } = "JSON";
 
         [DefaultValue("false")]
         public bool ValidateCard { get; set; }
