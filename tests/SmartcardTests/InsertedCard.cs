@@ -26,7 +26,15 @@ namespace SmartcardTests
         {
             this.reader = reader;
             program = new RunningProgram("mono", $"VirtualCard.exe \"{File(cardFile)}\" {35963 + reader}");
-            Wait(reader, SCRState.Present);
+            try
+            {
+                Wait(reader, SCRState.Present);
+            }
+            catch
+            {
+                program.Dispose();
+                throw;
+            }
         }
 
         public static SCardReaderState Wait(int reader, SCRState state)
@@ -75,13 +83,27 @@ namespace SmartcardTests
 
         public string Output { get { lock (output) return output.ToString(); } }
 
+        /// <summary>
+        /// Waits for the text in the output; without it, the program is ended and the test fails.
+        /// </summary>
         public void WaitFor(string text)
         {
             for (int i = 0; !Output.Contains(text); i++)
             {
+                if (i == 200)
+                    Dispose();
                 Assert.True(i < 200, $"no \"{text}\" in:\n{Output}");
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Ends the program with SIGTERM, as a service is stopped.
+        /// </summary>
+        public void Terminate()
+        {
+            Process.Start("kill", process.Id.ToString()).WaitForExit();
+            Assert.True(process.WaitForExit(20000), Output);
         }
 
         public void Dispose()

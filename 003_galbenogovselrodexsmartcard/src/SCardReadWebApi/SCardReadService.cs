@@ -67,7 +67,8 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
             string serverSocketHandlerUrl = $"ws://127.0.0.1:{WSPORT}/SCardRead";
             string serverSocketSecureHandlerUrl = $"wss://127.0.0.1:{WSSPORT}/SCardRead";
 
-            string path = $"{AppDomain.CurrentDomain.BaseDirectory}ssl\\wss.pfx";
+            // mono-service gives a base directory with no separator at its end.
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ssl\\wss.pfx");
             Log.InfoFormat("RESTfull Server URL :{0}", RESTfullURL);
             Log.InfoFormat("WebSockets Server URL :{0}", serverSocketHandlerUrl);
             Log.InfoFormat("WebSockets Secure Server URL :{0}", serverSocketSecureHandlerUrl);

@@ -221,6 +221,9 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
         }
         public void Close()
         {
+            foreach (SCardMonitorClass monitor in allSockets.Values)
+                monitor.Close();
+            server.Dispose();
         }
     }
 }
