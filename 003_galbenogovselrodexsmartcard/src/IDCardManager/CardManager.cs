@@ -65,13 +65,14 @@ namespace GALBENO.SELRODEX.Smartcard.IDCardManager
             try
             {
                 QR_GCC_IDC Card = new QR_GCC_IDC();
-                if (!Card.QRAuthenticateandConnect())
-                {
-                    SmartcardData.ErrorDescription = "The card could not be authenticated";
-                    return false;
-                }
+                bool Authenticated = Card.QRAuthenticateandConnect();
                 try
                 {
+                    if (!Authenticated)
+                    {
+                        SmartcardData.ErrorDescription = "The card could not be authenticated";
+                        return false;
+                    }
                     if (ToIncludePersonalInfo)
                     {
                         BgrphData Data = Card.QRReadBgrphData();
