@@ -35,7 +35,7 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.PCSCLib
         {
             IntPtr length = IntPtr.Zero;
             IntPtr rc = PCSCLite.SCardListReaders(Handle, null, null, ref length);
-            if ((SCardError)(uint)rc.ToInt64() == SCardError.NoReadersAvailable)
+            if (PCSCLite.Error(rc) == SCardError.NoReadersAvailable)
                 return new string[0];
             PCSCLite.Check(rc);
             byte[] names = new byte[length.ToInt64()];
@@ -99,10 +99,15 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.PCSCLib
         [DllImport(Lib)]
         public static extern IntPtr SCardCancel(IntPtr context);
 
+        public static SCardError Error(IntPtr rc)
+        {
+            return (SCardError)(uint)rc.ToInt64();
+        }
+
         public static void Check(IntPtr rc)
         {
             if (rc != IntPtr.Zero)
-                throw new PCSCException((SCardError)(uint)rc.ToInt64());
+                throw new PCSCException(Error(rc));
         }
     }
 }

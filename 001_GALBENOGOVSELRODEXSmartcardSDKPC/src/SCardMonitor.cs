@@ -87,8 +87,8 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.PCSCLib
                 SCRState[] before = states.Select(s => s.State).ToArray();
                 for (int i = 0; i < states.Length; i++)
                     states[i].CurrentState = states[i].EventState;
-                IntPtr rc = PCSCLite.SCardGetStatusChange(context.Handle, (IntPtr)PollMilliseconds, states, (IntPtr)states.Length);
-                if (cancelled || (rc != IntPtr.Zero && (SCardError)(uint)rc.ToInt64() != SCardError.Timeout))
+                SCardError error = PCSCLite.Error(PCSCLite.SCardGetStatusChange(context.Handle, (IntPtr)PollMilliseconds, states, (IntPtr)states.Length));
+                if (cancelled || (error != SCardError.Success && error != SCardError.Timeout))
                     break;
                 for (int i = 0; i < states.Length && !cancelled; i++)
                 {

@@ -37,7 +37,7 @@ namespace hessiancsharp.io
         public static void WriteCall(Stream stream, string method, object[] args)
         {
             stream.Write(new byte[] { (byte)'c', 1, 0, (byte)'m' }, 0, 4);
-            WriteChars(stream, method, method.Length);
+            WriteChars(stream, method);
             foreach (object arg in args)
                 WriteValue(stream, arg);
             stream.WriteByte((byte)'z');
@@ -105,7 +105,7 @@ namespace hessiancsharp.io
             {
                 string text = (string)value;
                 stream.WriteByte((byte)'S');
-                WriteChars(stream, text, text.Length);
+                WriteChars(stream, text);
             }
         }
 
@@ -123,10 +123,10 @@ namespace hessiancsharp.io
         }
 
         // A length counts characters, and goes before them in two bytes, high first.
-        private static void WriteChars(Stream stream, string text, int length)
+        private static void WriteChars(Stream stream, string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            stream.Write(new[] { (byte)(length >> 8), (byte)length }, 0, 2);
+            stream.Write(new[] { (byte)(text.Length >> 8), (byte)text.Length }, 0, 2);
             stream.Write(bytes, 0, bytes.Length);
         }
 
