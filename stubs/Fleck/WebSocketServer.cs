@@ -2,6 +2,7 @@
 // calls, handing on to WebSocketSharp-netstandard. The location's path is the one path served.
 using System;
 using System.Net;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -50,7 +51,11 @@ namespace Fleck
             bool secure = location.Scheme == "wss";
             server = new WebSocketSharp.Server.WebSocketServer(IPAddress.Parse(location.Host), location.Port, secure);
             if (secure)
+            {
                 server.SslConfiguration.ServerCertificate = Certificate;
+                // Let the system pick the protocol, as Fleck does; WebSocketSharp's default is TLS 1.0 only.
+                server.SslConfiguration.EnabledSslProtocols = SslProtocols.None;
+            }
             server.Log.Level = FleckLog.Level == LogLevel.Debug ? WebSocketSharp.LogLevel.Debug : WebSocketSharp.LogLevel.Error;
             server.AddWebSocketService<Connection>(location.AbsolutePath, connection => config(connection));
             server.Start();

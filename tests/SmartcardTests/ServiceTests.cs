@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
@@ -35,7 +36,10 @@ namespace SmartcardTests
             {
                 socket = new WebSocket(url);
                 if (url.StartsWith("wss"))
+                {
                     socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                    socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                }
                 socket.OnMessage += (sender, e) => messages.Add(e.Data);
                 socket.Connect();
                 Assert.Equal("Connected to WebSockets Server!", Next());
@@ -85,9 +89,8 @@ namespace SmartcardTests
                     Assert.Equal("CardRemoved", (string)JObject.Parse(client.Next())["EventName"]);
                     Assert.Equal("CardMonitorCancelled", (string)client.Ask("CANCELCARDDETECTION")["EventName"]);
                 }
-                using (new Client("wss://127.0.0.1:9443/SCardRead"))
-                {
-                }
+                using (Client client = new Client("wss://127.0.0.1:9443/SCardRead"))
+                    Assert.Equal(2, ((JArray)client.Ask("GETREADERNAMES")["ReaderNames"]).Count);
 
                 service.Terminate();
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 9081));
