@@ -62,7 +62,7 @@ namespace QR_GCC_IDCFW
                     }
 
                     else
-                    { length = buffer[++i]; }
+                    { length = buffer[i]; }
                     isFound = true; break;
                 }
                 else
@@ -77,7 +77,7 @@ namespace QR_GCC_IDCFW
                     }
 
                     else
-                    { startOffSet += buffer[++i]; }
+                    { startOffSet += buffer[i]; }
                 }
             }
 
@@ -85,8 +85,7 @@ namespace QR_GCC_IDCFW
             if (isFound)
             {
 
-                // A value of 255 bytes or fewer is never read here, so for those ResultArr stays
-                // null and null is returned.
+                // A value of 255 bytes or fewer is read with one command.
                 if (length > 255)//to see if the hole value can fit inside one buffer length or not, which in our case it is FF as APDU per command
                 {
                     while (curROffset < length)
@@ -118,6 +117,8 @@ namespace QR_GCC_IDCFW
                         }
                     }
                 }
+                else
+                    ResultArr = VCard.ReadVBuffer(CardHandler, startOffSet, (byte)length);
                 return ResultArr;
             }
             else

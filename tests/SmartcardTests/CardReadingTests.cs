@@ -29,6 +29,13 @@ namespace SmartcardTests
                 Assert.Equal(File.ReadAllBytes(InsertedCard.File("photo1.jpg")), card.QRReadPortrait());
                 card.QRDisconnect();
             }
+            using (new InsertedCard("card3.txt"))
+            {
+                QR_GCC_IDC card = new QR_GCC_IDC();
+                Assert.True(card.QRAuthenticateandConnect());
+                Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, card.QRReadPortrait());
+                card.QRDisconnect();
+            }
         }
 
         [Fact]
