@@ -85,6 +85,8 @@ namespace SmartcardTests
             List<object[]> reports = Watch(monitor);
             monitor.Start();
             Assert.Equal(new object[] { "Event", "CardMonitorStarted", InsertedCard.Readers[0] }, WaitFor(reports, "CardMonitorStarted"));
+            monitor.Start();
+            Assert.Equal(new object[] { "Error", "", "Card monitoring service is already runing" }, reports.Last());
             using (new InsertedCard())
                 Assert.Equal(InsertedCard.Readers[0], WaitFor(reports, "CardInserted")[2]);
             Assert.Equal(InsertedCard.Readers[0], WaitFor(reports, "CardRemoved")[2]);
@@ -92,10 +94,10 @@ namespace SmartcardTests
             Assert.Equal(new object[] { "Event", "CardMonitorCancelled", InsertedCard.Readers[0] }, reports.Last());
 
             SCardMonitorClass reading = new SCardMonitorClass();
+            List<object[]> read = Watch(reading);
             reading.Start();
             using (new InsertedCard("card2.txt"))
-                for (int i = 0; reading.SCData == null && i < 100; i++)
-                    Thread.Sleep(100);
+                Assert.Equal("FATIMA HASSAN", ((SmartcardData)WaitFor(read, "ReadCard")[2]).EnglishFullName);
             Assert.Equal("FATIMA HASSAN", reading.SCData.EnglishFullName);
         }
 

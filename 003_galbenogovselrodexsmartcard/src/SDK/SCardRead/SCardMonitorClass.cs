@@ -61,7 +61,9 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
             {
                 if (CardMonitor != null && CardMonitor.Monitoring)
                 {
-                    ReturnErrorData("Card monitoring service is already runing");
+                    // Reported without ReturnErrorData, whose Close would end the running monitor.
+                    if (OnSCardProgressReport != null)
+                        OnSCardProgressReport("Error", "", "Card monitoring service is already runing", WebSocketContext);
                     return;
                 }
 
@@ -135,7 +137,7 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
                 CardMonitor.Initialized += new CardInitializedEvent(CardMonitor_Initialized);
                 CardMonitor.CardRemoved += new CardRemovedEvent(CardMonitor_CardRemoved);
                 CardMonitor.Start(ReadersToWatch);
-                log.InfoFormat("Started monitoring readers :", ReadersToWatch);
+                log.InfoFormat("Started monitoring readers : {0}", String.Join(",", ReadersToWatch));
 
                 if (OnSCardProgressReport != null)
                     OnSCardProgressReport("Event", "CardMonitorStarted", String.Join(",", ReadersToWatch), WebSocketContext);
@@ -149,14 +151,14 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
 
         private void CardMonitor_CardRemoved(object sender, CardStatusEventArgs e)
         {
-            log.InfoFormat("CardMonitor_CardRemoved :", e);
+            log.InfoFormat("CardMonitor_CardRemoved : {0}", e.ReaderName);
 
             if (OnSCardProgressReport != null)
                 OnSCardProgressReport("Event", "CardRemoved", e.ReaderName.Trim(), WebSocketContext);
         }
 
         /// <summary>
-        /// Every error report also closes the monitor, so any failure in Start or in an
+        /// Every error report made here also closes the monitor, so a failure in Start or in an
         /// event-driven read ends monitoring.
         /// </summary>
         private void ReturnErrorData(string ErrorDesc)
@@ -229,6 +231,8 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
                 ReturnErrorData("Error in Reading Smartcard");
             }
             SCData = Manager.SmartcardData;
+            if (Result && OnSCardProgressReport != null)
+                OnSCardProgressReport("Data", "ReadCard", SCData, WebSocketContext);
             Close();
         }
 
@@ -459,10 +463,13 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
         {
             try
             {
-                SCardContext connection = new SCardContext();
-                connection.Establish(SCardScope.System);
-                SCardReaderState readerState = connection.GetReaderStatus(ReaderName);
-                connection.Release();
+                SCardReaderState readerState;
+                using (SCardContext connection = new SCardContext())
+                {
+                    connection.Establish(SCardScope.System);
+                    readerState = connection.GetReaderStatus(ReaderName);
+                    connection.Release();
+                }
                 // EventState holds flags, so the Empty bit is tested on its own.
                 if ((readerState.EventState & SCRState.Empty) == SCRState.Empty)
                 {
@@ -509,7 +516,7 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
         /// <param name="e"></param>
         private void CardMonitor_CardInserted(object sender, CardStatusEventArgs e)
         {
-            log.InfoFormat("CardMonitor_CardInserted :", e);
+            log.InfoFormat("CardMonitor_CardInserted : {0}", e.ReaderName);
             if (OnSCardProgressReport != null)
                 OnSCardProgressReport("Event", "CardInserted", e.ReaderName.Trim(), WebSocketContext);
 
@@ -524,8 +531,8 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
         /// <param name="e"></param>
         private void CardMonitor_Initialized(object sender, CardStatusEventArgs e)
         {
-            log.InfoFormat("CardMonitor_Initialized :", e);
-            if (e.State == SCRState.Present)
+            log.InfoFormat("CardMonitor_Initialized : {0} {1}", e.ReaderName, e.State);
+            if ((e.State & SCRState.Present) == SCRState.Present)
             {
                 if (ReadCardAfterDetection == true)
                     ReadSmartcard(sender, e);
