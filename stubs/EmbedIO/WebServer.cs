@@ -120,7 +120,8 @@ namespace Unosquare.Labs.EmbedIO.Modules
     }
 
     /// <summary>
-    /// Adds the CORS headers to every answer, and answers the OPTIONS preflight itself.
+    /// Adds the CORS headers to the answers for the origins given ("*" all, else a comma-separated
+    /// list), and answers the OPTIONS preflight itself.
     /// </summary>
     public class CorsModule : WebModuleBase
     {
@@ -135,9 +136,13 @@ namespace Unosquare.Labs.EmbedIO.Modules
 
         public override bool Handle(HttpListenerContext context)
         {
-            context.Response.AddHeader("Access-Control-Allow-Origin", origins);
-            context.Response.AddHeader("Access-Control-Allow-Headers", headers);
-            context.Response.AddHeader("Access-Control-Allow-Methods", methods);
+            string origin = context.Request.Headers["Origin"];
+            if (origins == "*" || origins.Split(',').Select(o => o.Trim()).Contains(origin))
+            {
+                context.Response.AddHeader("Access-Control-Allow-Origin", origins == "*" ? origins : origin);
+                context.Response.AddHeader("Access-Control-Allow-Headers", headers);
+                context.Response.AddHeader("Access-Control-Allow-Methods", methods);
+            }
             return context.Request.HttpMethod == "OPTIONS";
         }
     }

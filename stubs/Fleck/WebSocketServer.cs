@@ -22,8 +22,14 @@ namespace Fleck
         public static LogLevel Level = LogLevel.Info;
     }
 
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
+    }
+
     public interface IWebSocketConnection
     {
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
@@ -66,8 +72,11 @@ namespace Fleck
             server?.Stop();
         }
 
-        private class Connection : WebSocketBehavior, IWebSocketConnection
+        private class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo => this;
+            string IWebSocketConnectionInfo.Origin => Context.Origin;
+
             private Action onOpen = () => { }, onClose = () => { };
             private Action<string> onMessage = message => { };
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
@@ -32,9 +33,9 @@ namespace SmartcardTests
             private readonly WebSocket socket;
             private readonly BlockingCollection<string> messages = new BlockingCollection<string>();
 
-            public Client(string url)
+            public Client(string url, string origin = null)
             {
-                socket = new WebSocket(url);
+                socket = new WebSocket(url) { Origin = origin };
                 if (url.StartsWith("wss"))
                 {
                     socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
@@ -108,6 +109,29 @@ namespace SmartcardTests
                 JObject card = JObject.Parse(Get("/api/readcard"));
                 Assert.Equal("29063400456", (string)card["IdNumber"]);
                 Assert.Equal(File.ReadAllBytes(InsertedCard.File("photo2.jpg")), Convert.FromBase64String((string)card["Photo"]));
+            }
+        }
+
+        [Fact]
+        public void OnlyTheAllowedOriginIsAnswered()
+        {
+            using (StartService())
+            {
+                foreach (string origin in new[] { "http://localhost", "http://example.com" })
+                {
+                    WebClient web = new WebClient();
+                    web.Headers["Origin"] = origin;
+                    web.DownloadString("http://localhost:9080/api/readernames");
+                    Assert.Equal(origin == "http://localhost" ? origin : null, web.ResponseHeaders["Access-Control-Allow-Origin"]);
+                }
+                using (new Client("ws://127.0.0.1:9081/SCardRead", "http://localhost"))
+                using (WebSocket other = new WebSocket("ws://127.0.0.1:9081/SCardRead") { Origin = "http://example.com" })
+                {
+                    ManualResetEventSlim closed = new ManualResetEventSlim();
+                    other.OnClose += (sender, e) => closed.Set();
+                    other.Connect();
+                    Assert.True(closed.Wait(10000));
+                }
             }
         }
 

@@ -59,9 +59,9 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
         {
             Log.InfoFormat("Server Initialization...");
 
-            short RESTfullHttpPORT = Convert.ToInt16(ConfigurationSettings.AppSettings.Get("RESTfullHttpPORT").Trim());
-            short WSPORT = Convert.ToInt16(ConfigurationSettings.AppSettings.Get("wsPORT").Trim());
-            short WSSPORT = Convert.ToInt16(ConfigurationSettings.AppSettings.Get("wssPORT").Trim());
+            int RESTfullHttpPORT = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("RESTfullHttpPORT").Trim());
+            int WSPORT = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("wsPORT").Trim());
+            int WSSPORT = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("wssPORT").Trim());
 
             string RESTfullURL = $"http://localhost:{RESTfullHttpPORT}/";
             string serverSocketHandlerUrl = $"ws://127.0.0.1:{WSPORT}/SCardRead";
@@ -75,7 +75,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
 
             RESTfullserver = (new Unosquare.Labs.EmbedIO.WebServer(RESTfullURL));
             RESTfullserver.RegisterModule(new Unosquare.Labs.EmbedIO.Modules.LocalSessionModule());
-            RESTfullserver.RegisterModule(new Unosquare.Labs.EmbedIO.Modules.CorsModule("*", "*", "*"));
+            RESTfullserver.RegisterModule(new Unosquare.Labs.EmbedIO.Modules.CorsModule(ConfigurationSettings.AppSettings.Get("AllowedOrigins").Trim(), "*", "*"));
             RestApi.Setup(RESTfullserver);
             try
             {

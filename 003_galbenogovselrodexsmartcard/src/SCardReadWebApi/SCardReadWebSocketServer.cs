@@ -3,7 +3,9 @@ using Fleck;
 using log4net;
 using Newtonsoft.Json;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Configuration;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 
@@ -13,20 +15,20 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
     {
         private static ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private readonly Dictionary<IWebSocketConnection, SCardMonitorClass> allSockets;
+        private readonly ConcurrentDictionary<IWebSocketConnection, SCardMonitorClass> allSockets;
         private WebSocketServer server;
 
         public SCardReadWebSocketServer(string ServerUrl)
         {
             FleckLog.Level = Fleck.LogLevel.Debug;
-            allSockets = new Dictionary<IWebSocketConnection, SCardMonitorClass>();
+            allSockets = new ConcurrentDictionary<IWebSocketConnection, SCardMonitorClass>();
             server = new WebSocketServer(ServerUrl);
         }
 
         public SCardReadWebSocketServer(string ServerUrl, String X509Certificate)
         {
             FleckLog.Level = Fleck.LogLevel.Debug;
-            allSockets = new Dictionary<IWebSocketConnection, SCardMonitorClass>();
+            allSockets = new ConcurrentDictionary<IWebSocketConnection, SCardMonitorClass>();
             server = new WebSocketServer(ServerUrl);
             server.Certificate = new X509Certificate2(X509Certificate);
         }
@@ -44,6 +46,13 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
         private void NewClientConnect(IWebSocketConnection socket)
         {
             Log.DebugFormat("OnClientConnected");
+            // A browser names the page's origin; pages of other sites get no connection.
+            string origin = socket.ConnectionInfo.Origin;
+            if (!String.IsNullOrEmpty(origin) && !ConfigurationSettings.AppSettings.Get("AllowedOrigins").Split(',').Select(o => o.Trim()).Contains(origin))
+            {
+                socket.Close();
+                return;
+            }
             try
             {
                 SCardMonitorClass SCardMonitorClassObj = new SCardMonitorClass();
@@ -172,12 +181,12 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
 
         private void ConnectionClosed(IWebSocketConnection socket)
         {
-            SCardMonitorClass currentSocket = allSockets[socket];
+            allSockets.TryGetValue(socket, out SCardMonitorClass currentSocket);
             if (currentSocket != null)
             {
                 currentSocket.Close();
             }
-            allSockets.Remove(socket);
+            allSockets.TryRemove(socket, out currentSocket);
             socket.Close();
             Log.Info("Connection Closed");
         }
