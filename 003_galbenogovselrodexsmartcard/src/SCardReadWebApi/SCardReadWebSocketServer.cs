@@ -14,6 +14,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
     public class SCardReadWebSocketServer
     {
         private static ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly string[] AllowedOrigins = ConfigurationSettings.AppSettings.Get("AllowedOrigins").Split(',').Select(o => o.Trim()).ToArray();
 
         private readonly ConcurrentDictionary<IWebSocketConnection, SCardMonitorClass> allSockets;
         private WebSocketServer server;
@@ -48,7 +49,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
             Log.DebugFormat("OnClientConnected");
             // A browser names the page's origin; pages of other sites get no connection.
             string origin = socket.ConnectionInfo.Origin;
-            if (!String.IsNullOrEmpty(origin) && !ConfigurationSettings.AppSettings.Get("AllowedOrigins").Split(',').Select(o => o.Trim()).Contains(origin))
+            if (!String.IsNullOrEmpty(origin) && !AllowedOrigins.Contains(origin))
             {
                 socket.Close();
                 return;
