@@ -15,7 +15,7 @@ namespace QR_GCC_IDCFW
 
         public Field(CardNative cardHandler)
         {
-            VCard = new VirtualCardEdge(); ;
+            VCard = new VirtualCardEdge();
             CardHandler = cardHandler;
         
             try
@@ -36,7 +36,7 @@ namespace QR_GCC_IDCFW
             string returnResult;
 
             //now we talking to the actual gernic container, that in our case object 0 and to ddet it length by dfeault
-            Int16 bufferLength = VCard.ReadBufferLength(CardHandler, 1);
+            Int16 bufferLength = VCard.ReadBufferLength(CardHandler, (byte)VirtualCardEdge.BufferType.Value);
             byte[] buffer; 
             //after defining the actual buffer length we moving to reading the actual buffer which contains the TL-strcuture
             buffer = VCard.ReadTLBuffer(CardHandler, (Int16)(bufferLength - 2));  
@@ -81,7 +81,7 @@ namespace QR_GCC_IDCFW
                 return null;
 
 
-            return returnResult; ;
+            return returnResult;
         }
 
         /// <summary>
@@ -154,23 +154,14 @@ namespace QR_GCC_IDCFW
         /// </summary>
         public string ConvertBase10BCDtoBase16BCD(byte[] data)
         {
-            string teval = string.Empty;
-
-            string sPlus3CBCDDigit1 = string.Empty;
-            string teval2 = string.Empty;
-            string sPlus5CBCDDigit2 = string.Empty;
-            string teval4 = string.Empty;
-           
-            sPlus3CBCDDigit1 = Convert.ToString((byte)data[0], 16);            
-            teval4 = Convert.ToString((byte)data[1], 16);    
-            if (teval4.Length < 2)
-               sPlus3CBCDDigit1 += "0";
-            sPlus3CBCDDigit1 += Convert.ToString((byte)data[1], 16); 
-            teval2 = Convert.ToString((byte)data[2], 16);
-            sPlus5CBCDDigit2 = Convert.ToString((byte)data[3], 16);
-            teval = sPlus5CBCDDigit2 + "-" + teval2 + "-" + sPlus3CBCDDigit1;    
-                        
-            return teval;
+            string year = Convert.ToString(data[0], 16);
+            string yearLow = Convert.ToString(data[1], 16);
+            if (yearLow.Length < 2)
+               year += "0";
+            year += Convert.ToString(data[1], 16);
+            string month = Convert.ToString(data[2], 16);
+            string day = Convert.ToString(data[3], 16);
+            return day + "-" + month + "-" + year;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace QR_GCC_IDCFW
         private VirtualCardEdge VCard;
         
 
-        public Photo(CardNative cardHandler, string Type)
+        public Photo(CardNative cardHandler, string ObjectName)
         {
             VCard = new VirtualCardEdge();
             CardHandler = cardHandler;
@@ -22,14 +22,14 @@ namespace QR_GCC_IDCFW
                 //we need to select applet to be able to selct objects inside it
                 VCard.SelectApplet(CardHandler, "gd");//string is not needted any more...
                 //after selecting main applet we have to select Generic Container inside it
-                VCard.SelectObject(CardHandler, Type);
+                VCard.SelectObject(CardHandler, ObjectName);
             }
             catch (NullReferenceException) { throw; }
         }
 
         public byte[] readPhoto(int tag)
         {            
-            // 4. reading generic container length that contains photo,name...etc
+            // reading generic container length that contains photo,name...etc
             Int16 bufferLength = VCard.ReadBufferLength(CardHandler, (byte)VirtualCardEdge.BufferType.Value);
 
             // read T L V buffer (TLV structure)
@@ -95,7 +95,7 @@ namespace QR_GCC_IDCFW
                         if ((length - curROffset) < 255)
                             ValArr = VCard.ReadVBuffer(CardHandler, startOffSet, (byte)(length - curROffset));
                         else
-                            ValArr = VCard.ReadVBuffer(CardHandler, startOffSet, (byte)255);
+                            ValArr = VCard.ReadVBuffer(CardHandler, startOffSet, 255);
 
                         curROffset += 255; 
                         startOffSet += 255;

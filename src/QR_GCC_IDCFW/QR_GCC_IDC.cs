@@ -13,7 +13,7 @@ namespace QR_GCC_IDCFW
     public class QR_GCC_IDC
     {
         CardNative cc;
-        #region Public Metods
+        #region Public Methods
 
         public QR_GCC_IDC()
         {
@@ -89,7 +89,6 @@ namespace QR_GCC_IDCFW
         /// <returns></returns>
         public byte[] QRReadPortrait()
         {
-            byte[] portrait = null;
             Photo p = null;
             try
             {
@@ -98,8 +97,7 @@ namespace QR_GCC_IDCFW
             catch (NullReferenceException) { throw; }
             catch (Exception) { throw; }
             // Tag 14 is matched against the byte 0x14, because the tag number is read as hex.
-            portrait = p.readPhoto(14);
-            return portrait;
+            return p.readPhoto(14);
         }
         /// <summary>
         /// this method reads all the data fetched form card and store them insde BgrphData class
@@ -109,13 +107,13 @@ namespace QR_GCC_IDCFW
         {
             Field VCard_GenericContainer = null;
             //connection of all retrived massages from card
-            BgrphData bgphrdata = null;
+            BgrphData bgrphData = null;
             try
             {
                 VCard_GenericContainer = new Field(cc);
                 // The tag numbers here are looked up as hex bytes, so 26 means 0x26. Encodings are
                 // still chosen by the decimal number.
-                bgphrdata = new BgrphData(
+                bgrphData = new BgrphData(
                     VCard_GenericContainer.getValue(2),//QID
                     VCard_GenericContainer.getValue(13),//CSN
                     VCard_GenericContainer.getValue(8),//Name Arabic
@@ -131,7 +129,7 @@ namespace QR_GCC_IDCFW
             }
             catch (NullReferenceException) { throw; }
             catch (Exception) { throw; }
-            return bgphrdata;
+            return bgrphData;
         }
         #endregion
 

@@ -22,17 +22,17 @@ namespace QR_GCC_IDCFW
         /// </summary>
         public void SelectApplet(CardNative CardHandler, string s)
         {
-            byte ClassEnum = 0;//Class
-            byte InsEnum = (byte)0xA4;//ins
-            byte P1Enum = (byte)0x04;//p1
-            byte P2Enum = (byte)0x00;//p2
+            byte Class = 0;//Class
+            byte Ins = 0xA4;//ins
+            byte P1 = 0x04;//p1
+            byte P2 = 0x00;//p2
             // These seven bytes are the application identifier, and the 7 passed below must match
             // their count.
             byte[] apduData = new byte[7] { 0xA0, 0x00, 0x00, 0x01, 0x16, 0x00, 0x00 };
             try
             {                
                 CardHandler.BeginTransaction();
-                APDUCommand cmd = new APDUCommand(ClassEnum, InsEnum, P1Enum, P2Enum, apduData, (byte)7);
+                APDUCommand cmd = new APDUCommand(Class, Ins, P1, P2, apduData, 7);
                CardHandler.Transmit(cmd);
                 CardHandler.EndTransaction(DISCONNECT.Leave);
             }
@@ -41,10 +41,10 @@ namespace QR_GCC_IDCFW
 
         public void SelectObject(CardNative CardHandler, string ObjectName)
         {
-            byte ClassEnum = 0;//Class
-            byte InsEnum = (byte)0xA4;//ins
-            byte P1Enum = (byte)0x02;//p1
-            byte P2Enum = (byte)0x00;//p2
+            byte Class = 0;//Class
+            byte Ins = 0xA4;//ins
+            byte P1 = 0x02;//p1
+            byte P2 = 0x00;//p2
             byte[] apduData = null;
             // Any name other than the five listed leaves apduData null, and that null is then sent
             // as the command data.
@@ -71,7 +71,7 @@ namespace QR_GCC_IDCFW
             try
             {
                 CardHandler.BeginTransaction();                
-                APDUCommand cmd = new APDUCommand(ClassEnum, InsEnum, P1Enum, P2Enum, apduData, (byte)2);
+                APDUCommand cmd = new APDUCommand(Class, Ins, P1, P2, apduData, 2);
                 CardHandler.Transmit( cmd);
                 CardHandler.EndTransaction(DISCONNECT.Leave);
             }
@@ -82,7 +82,7 @@ namespace QR_GCC_IDCFW
         {
             // ReadBuffer sends the 0x80 value as its first command byte and the class value as the
             // first data byte. Changing this order would change the command the card receives.
-            byte Class = (byte)0; byte Ins = (byte)0x80; byte P1 = (byte)0x52; byte P2 = (byte)0x00; byte R = (byte)0x00; byte readBytesLength = (byte)0x3C;
+            byte Class = 0; byte Ins = 0x80; byte P1 = 0x52; byte P2 = 0x00; byte R = 0x00; byte readBytesLength = 0x3C;
 
             byte[] apduData;
 
@@ -103,11 +103,11 @@ namespace QR_GCC_IDCFW
 
         public byte[] ReadBuffer(CardNative CardHandler, BufferType bType, Int16 Offset, byte readBytesLength)
         {
-            byte Class = (byte)0;
-            byte Ins = (byte)0x80;
-            byte P1 = (byte)0x52;
-            byte P2 = (byte)0x00;
-            byte R = (byte)0x00;
+            byte Class = 0;
+            byte Ins = 0x80;
+            byte P1 = 0x52;
+            byte P2 = 0x00;
+            byte R = 0x00;
             byte readLength = readBytesLength;
             byte[] apduData;
 
@@ -147,30 +147,30 @@ namespace QR_GCC_IDCFW
         /// </summary>
         public byte[] ReadTLBuffer(CardNative CardHandler, short ExpectedLength)
         {            
-            byte INS_READ_BUFFER = (byte)0X80;//hard coded --> card instruction
-            byte INS_BUFFER_CODE = (byte)0X52;
-            byte P2 = (byte)2;//buffer offset
-            byte[] apdu2Data = new byte[2] { (byte)0x01, (byte)ExpectedLength  };
-            byte P1 = (byte)0X00;//buffer offset         
+            byte INS_READ_BUFFER = 0X80;//hard coded --> card instruction
+            byte INS_BUFFER_CODE = 0X52;
+            byte P2 = 2;//buffer offset
+            byte[] apdu2Data = new byte[2] { 0x01, (byte)ExpectedLength  };
+            byte P1 = 0X00;//buffer offset         
             CardHandler.BeginTransaction();
             APDUCommand ReadCommand = new APDUCommand(INS_READ_BUFFER, INS_BUFFER_CODE, P1, P2, apdu2Data, (byte)ExpectedLength);
-            APDUResponse AResonce = CardHandler.Transmit(ReadCommand);
+            APDUResponse AResponse = CardHandler.Transmit(ReadCommand);
             CardHandler.EndTransaction(DISCONNECT.Leave);
 
             // A status word SW1 of 0x61 means the card is holding more response data. A GET
             // RESPONSE command with Le equal to SW2 collects it, and only that second reply is
             // returned.
-            if (AResonce.SW1 == (byte)0x61)//we have more data
+            if (AResponse.SW1 == 0x61)//we have more data
             {
                 CardHandler.BeginTransaction();
                 //Creating the APDU command and then send it to the card edge
-                APDUCommand GetResponseAPDU = new APDUCommand(0x00, 0xC0, 0x00, 0, null, AResonce.SW2);
+                APDUCommand GetResponseAPDU = new APDUCommand(0x00, 0xC0, 0x00, 0, null, AResponse.SW2);
                 APDUResponse GetResponsedAPDU = CardHandler.Transmit(GetResponseAPDU);
                 CardHandler.EndTransaction(DISCONNECT.Leave);
                 return GetResponsedAPDU.Data;
             }
             else
-                return AResonce.Data;            
+                return AResponse.Data;            
         }
 
         /// <summary>
@@ -178,14 +178,14 @@ namespace QR_GCC_IDCFW
         /// </summary>       
         public byte[] ReadVBuffer(CardNative CardHandler, Int16 Offset, byte readBytesLength)
         {
-            byte Class = (byte)0;                       //Instruction Class
-            byte Ins = (byte)0x80;                      //Instruction Code
-            byte P1 = (byte)0x52;                       //P1
-            byte P2 = (byte)0x00;                       //P2
-            byte R = (byte)0x00;
+            byte Class = 0;                             //Instruction Class
+            byte Ins = 0x80;                            //Instruction Code
+            byte P1 = 0x52;                             //P1
+            byte P2 = 0x00;                             //P2
+            byte R = 0x00;
             // The first data byte 0x02 fixes this read to the value buffer. The offset is carried
             // in the two parameter bytes instead.
-            byte[] apdu2Data = new byte[2] { (byte)0x02, (byte)readBytesLength };
+            byte[] apdu2Data = new byte[2] { 0x02, readBytesLength };
             getMSB_LSB(Offset, out P2, out R);
             CardHandler.BeginTransaction();
             
@@ -194,7 +194,7 @@ namespace QR_GCC_IDCFW
             APDUResponse resp = CardHandler.Transmit(cmd);
             CardHandler.EndTransaction(DISCONNECT.Leave);
 
-            if (resp.SW1 == (byte)0x61)//we have more data
+            if (resp.SW1 == 0x61)//we have more data
             {
                 CardHandler.BeginTransaction();
                 //Creating the APDU command and then send it to the card edge
@@ -219,26 +219,26 @@ namespace QR_GCC_IDCFW
         /// <returns></returns>
         public Int16 ReadBufferLength(CardNative CardHandler, byte BufferType)
         {
-            byte Class = (byte)0;                       //Instruction Class
-            byte Ins = (byte)0x80;                      //Instruction Code
-            byte P1 = (byte)0x52;                       //P1
-            byte P2 = (byte)0x00;                       //P2
-            byte R = (byte)0x00;                        //Reserved, must be 00 now
+            byte Class = 0;                             //Instruction Class
+            byte Ins = 0x80;                            //Instruction Code
+            byte P1 = 0x52;                             //P1
+            byte P2 = 0x00;                             //P2
+            byte R = 0x00;                              //Reserved, must be 00 now
             // Le is 2 because the length comes back as two bytes, low byte first, and the value
             // below is built from them in that order.
-            byte[] apdu2Data = new byte[2] { BufferType, (byte)0x02 };
+            byte[] apdu2Data = new byte[2] { BufferType, 0x02 };
 
             CardHandler.BeginTransaction();
             //Creating the APDU command and then send it to the card edge
-            APDUCommand ReadCommand = new APDUCommand(Ins, P1, P2, R, apdu2Data, (byte)0x02);
-            APDUResponse AResonce = CardHandler.Transmit(ReadCommand);
+            APDUCommand ReadCommand = new APDUCommand(Ins, P1, P2, R, apdu2Data, 0x02);
+            APDUResponse AResponse = CardHandler.Transmit(ReadCommand);
             CardHandler.EndTransaction(DISCONNECT.Leave);
 
-            if (AResonce.SW1 == (byte)0x61)//we have more data
+            if (AResponse.SW1 == 0x61)//we have more data
             {
                 CardHandler.BeginTransaction();
                 //Creating the APDU command and then send it to the card edge
-                APDUCommand GetResponseAPDU = new APDUCommand(0x00, 0xC0, 0x00, 0, null, AResonce.SW2);
+                APDUCommand GetResponseAPDU = new APDUCommand(0x00, 0xC0, 0x00, 0, null, AResponse.SW2);
                 APDUResponse GetResponsedAPDU = CardHandler.Transmit(GetResponseAPDU);
                 CardHandler.EndTransaction(DISCONNECT.Leave);
 
@@ -248,7 +248,7 @@ namespace QR_GCC_IDCFW
             }
             else
             {
-                return getValueFromMSB_LSB(AResonce.Data[1], AResonce.Data[0]);
+                return getValueFromMSB_LSB(AResponse.Data[1], AResponse.Data[0]);
             }
         }
 
