@@ -17,7 +17,6 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.PCSCLib
             SCResponseData = null;
             SW1 = 0;
             SW2 = 0;
-            SCResponseData = null;
             ResponseMessage = "";
         }
         public bool ParseResponseData(byte[] bufferData)
