@@ -26,7 +26,7 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
         public delegate void SCardReportEventHandler(string EventType, string EventString, object Arguments, object WebSocketContext);
 
         private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private static string UNEXCEPTED_ERROR = "Unexpected error occurred during card reading";
+        private static string UNEXPECTED_ERROR = "Unexpected error occurred during card reading";
 
         public SmartcardData SCData;
 
@@ -386,7 +386,7 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
             if (string.IsNullOrWhiteSpace(ATR))
             {
                 log.ErrorFormat("Error in ATR : Empty");
-                Manager.SmartcardData.ErrorDescription = UNEXCEPTED_ERROR;
+                Manager.SmartcardData.ErrorDescription = UNEXPECTED_ERROR;
                 SCData = Manager.SmartcardData;
                 ReturnErrorData("Error in Reading Card");
                 return;
@@ -423,20 +423,20 @@ namespace GALBENO.GOV.SELRODEX.Smartcard.SDK.SCardRead
                     }
                     else
                     {
-                        Manager.SmartcardData.ErrorDescription = UNEXCEPTED_ERROR;
+                        Manager.SmartcardData.ErrorDescription = UNEXPECTED_ERROR;
                         SCData = Manager.SmartcardData;
                         if (OnSCardProgressReport != null)
-                            OnSCardProgressReport("Error", "ReadCard", UNEXCEPTED_ERROR, WebSocketContext);
+                            OnSCardProgressReport("Error", "ReadCard", UNEXPECTED_ERROR, WebSocketContext);
                     }
                 }
             }
             catch (Exception Ex)
             {
                 log.ErrorFormat("Error in Readcard : {0}", Ex);
-                Manager.SmartcardData.ErrorDescription = UNEXCEPTED_ERROR;
+                Manager.SmartcardData.ErrorDescription = UNEXPECTED_ERROR;
                 SCData = Manager.SmartcardData;
                 if (OnSCardProgressReport != null)
-                    OnSCardProgressReport("Error", "", UNEXCEPTED_ERROR, WebSocketContext);
+                    OnSCardProgressReport("Error", "", UNEXPECTED_ERROR, WebSocketContext);
                 return;
             }
         }
