@@ -72,7 +72,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
 
         private void NewMessageReceived(IWebSocketConnection socket, string receivedString)
         {
-            var currentSocket = allSockets[socket];
+            var currentMonitor = allSockets[socket];
             Log.InfoFormat("OnMessageReceived : {0}", receivedString);
             string[] parameters = receivedString.Split(' ');
 
@@ -87,14 +87,14 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
                             {
                                 if (IsNumeric(parameters[1].Trim()))
                                 {
-                                    currentSocket.CardReadOptions.ReaderIndex = Convert.ToInt16(parameters[1].Trim());
+                                    currentMonitor.CardReadOptions.ReaderIndex = Convert.ToInt16(parameters[1].Trim());
                                 }
                                 else
                                 {
-                                    currentSocket.CardReadOptions.ReaderName = parameters[1].Trim();
+                                    currentMonitor.CardReadOptions.ReaderName = parameters[1].Trim();
                                 }
                             }
-                            currentSocket.Start();
+                            currentMonitor.Start();
                             Log.InfoFormat("Start Card Detection started");
 
                         }
@@ -107,7 +107,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
                     case "CANCELCARDDETECTION":
                         try
                         {
-                            currentSocket.Stop();
+                            currentMonitor.Stop();
                             Log.InfoFormat("Card Detection cancelled");
                         }
                         catch (Exception e)
@@ -119,7 +119,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
                     case "GETREADERNAMES":
                         try
                         {
-                            currentSocket.GetReaderNames();
+                            currentMonitor.GetReaderNames();
                             Log.InfoFormat("GetReaderNames called");
                         }
                         catch (Exception e)
@@ -163,7 +163,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
                                     }
                                 }
                             }
-                            currentSocket.ReadSmartcard(settings);
+                            currentMonitor.ReadSmartcard(settings);
                         }
                         else
                         {
@@ -182,12 +182,12 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
 
         private void ConnectionClosed(IWebSocketConnection socket)
         {
-            allSockets.TryGetValue(socket, out SCardMonitorClass currentSocket);
-            if (currentSocket != null)
+            allSockets.TryGetValue(socket, out SCardMonitorClass currentMonitor);
+            if (currentMonitor != null)
             {
-                currentSocket.Close();
+                currentMonitor.Close();
             }
-            allSockets.TryRemove(socket, out currentSocket);
+            allSockets.TryRemove(socket, out currentMonitor);
             socket.Close();
             Log.Info("Connection Closed");
         }
