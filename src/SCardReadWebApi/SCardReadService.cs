@@ -73,7 +73,7 @@ namespace galbeno.gov.selrodex.smartcard.SCardReadWebApi
             Log.InfoFormat("WebSockets Server URL :{0}", serverSocketHandlerUrl);
             Log.InfoFormat("WebSockets Secure Server URL :{0}", serverSocketSecureHandlerUrl);
 
-            RESTfullserver = (new Unosquare.Labs.EmbedIO.WebServer(RESTfullURL));
+            RESTfullserver = new Unosquare.Labs.EmbedIO.WebServer(RESTfullURL);
             RESTfullserver.RegisterModule(new Unosquare.Labs.EmbedIO.Modules.LocalSessionModule());
             RESTfullserver.RegisterModule(new Unosquare.Labs.EmbedIO.Modules.CorsModule(ConfigurationSettings.AppSettings.Get("AllowedOrigins").Trim(), "*", "*"));
             RestApi.Setup(RESTfullserver);
