@@ -158,7 +158,7 @@ namespace QR_GCC_IDCFW
             string yearLow = Convert.ToString(data[1], 16);
             if (yearLow.Length < 2)
                year += "0";
-            year += Convert.ToString(data[1], 16);
+            year += yearLow;
             string month = Convert.ToString(data[2], 16);
             string day = Convert.ToString(data[3], 16);
             return day + "-" + month + "-" + year;
